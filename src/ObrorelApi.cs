@@ -15,8 +15,9 @@ public static class ObrorelApi
     };
 
     private const int RequestTimeout = 10;
-    private const string ReleaseBucketUrl = "https://releases.example/release/navisworks-plugin";
-    private const string InstallerReleaseBucketUrl = "https://releases.example/release/navisworks-plugin-installer";
+    private static readonly string ReleaseHost = Environment.GetEnvironmentVariable("OBROREL_RELEASE_HOST") ?? "https://releases.example";
+    private static readonly string ReleaseBucketUrl = ReleaseHost + "/release/navisworks-plugin";
+    private static readonly string InstallerReleaseBucketUrl = ReleaseHost + "/release/navisworks-plugin-installer";
 
     public static async Task<string> GetPluginUrl()
     {
