@@ -73,7 +73,7 @@ public static class ObrorelApi
         try
         {
             using (var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
-            using (var streamToReadFrom = await response.Content.ReadAsStreamAsync())
+            using (var streamToReadFrom = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
             using (Stream streamToWriteTo = File.Open(outputFilePath, FileMode.Create))
                 await streamToReadFrom.CopyToAsync(streamToWriteTo);
         }
@@ -92,7 +92,7 @@ public static class ObrorelApi
         {
             try
             {
-                var cancelTokenSource = new CancellationTokenSource();
+                using var cancelTokenSource = new CancellationTokenSource();
                 cancelTokenSource.CancelAfter(TimeSpan.FromSeconds(RequestTimeout));
                 return await _httpClient.SendAsync(request, cancelTokenSource.Token);
             }

@@ -56,8 +56,13 @@ case_plugin_zip_unreachable() {
   sed -i "2s|.*|http://127.0.0.1:1/$bundle.zip|" "$work/bucket/release/navisworks-plugin/release.txt"; serve; run
   [ $rc = 0 ] && [ -d "$plug" ] && nothing_installed
 }
+case_plugin_zip_not_found() { # an error status must not be saved as the zip
+  rm "$work/bucket/release/navisworks-plugin/$bundle.zip"; serve; run
+  [ $rc = 0 ] && grep -q "404" "$work/out" && nothing_installed
+}
 
-for name in host_not_answering install host_program_running newer_installer plugin_release_missing plugin_zip_unreachable; do
+for name in host_not_answering install host_program_running newer_installer plugin_release_missing plugin_zip_unreachable \
+  plugin_zip_not_found; do
   export HOME=$work/home-$name; mkdir -p "$HOME"; plug=$HOME/.config/Autodesk/ApplicationPlugins
   host=http://127.0.0.1:8765 rc=
   rm -rf "$work/bucket"; cp -r stubs/release-bucket "$work/bucket"
