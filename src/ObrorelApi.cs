@@ -21,7 +21,7 @@ public static class ObrorelApi
 
     public static async Task<string> GetPluginUrl()
     {
-        var response = await SendGetRequest(ReleaseBucketUrl + $"/release.txt");
+        var response = await SendGetRequest(ReleaseBucketUrl + "/release.txt");
 
         if (!response.IsSuccessStatusCode)
         {
@@ -45,7 +45,7 @@ public static class ObrorelApi
 
     public static async Task<(string, string)> GetInstallerVersionData()
     {
-        var response = await SendGetRequest(InstallerReleaseBucketUrl + $"/release.txt");
+        var response = await SendGetRequest(InstallerReleaseBucketUrl + "/release.txt");
 
         if (!response.IsSuccessStatusCode)
         {
