@@ -33,8 +33,7 @@ public static class ObrorelApi
         {
             using var sr = new StringReader(await response.Content.ReadAsStringAsync());
             sr.ReadLine();
-            var url = sr.ReadLine();
-            return url;
+            return sr.ReadLine();
         }
         catch (Exception e)
         {
